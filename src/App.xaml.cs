@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DalmeMex;
+
+public partial class App : Application
+{
+}
