@@ -1,0 +1,186 @@
+/*
+ * Talks to the mail servers of one account at a time with MailKit: reads the inbox and the sent
+ * folder over IMAP, loads, marks and deletes messages by their IMAP UID, and sends over SMTP with a
+ * copy into the sent folder. Every call opens its own connection and closes it again. The SSL flag
+ * of a server chooses TLS from the start, otherwise STARTTLS, so the connection is always
+ * encrypted; certificates are checked as MailKit does by default. Errors reach the caller.
+ */
+using DalmeMex.Models;
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Net.Smtp;
+using MailKit.Security;
+using MimeKit;
+using MimeKit.Text;
+using System.IO;
+using System.Text;
+
+namespace DalmeMex.Services;
+
+public sealed class EmailDienst
+{
+    /// <summary>
+    /// Item1 is the number of unread inbox messages, Item2 the previews of the whole inbox.
+    /// </summary>
+    public Task<(int, List<EmailVorschau>)> PosteingangPruefenAsync(EmailKonto konto, string passwort)
+        => MitPostfachAsync(konto, passwort, async client =>
+        {
+            var vorschau = await VorschauLadenAsync(client.Inbox, false);
+            return (vorschau.Count(x => x.Ungelesen), vorschau);
+        });
+
+    public Task<List<EmailVorschau>> GesendeteNachrichtenPruefenAsync(EmailKonto konto, string passwort)
+        => MitPostfachAsync(konto, passwort, client => VorschauLadenAsync(GesendetOrdner(client), true));
+
+    /// <summary>
+    /// Loads from the sent folder when istGesendet is set, otherwise from the inbox, where the
+    /// message is then marked read on the server.
+    /// </summary>
+    public Task<EmailInhalt> NachrichtLadenAsync(EmailKonto konto, string passwort, uint nachrichtenId, bool istGesendet)
+        => MitPostfachAsync(konto, passwort, async client =>
+        {
+            var ordner = istGesendet ? GesendetOrdner(client) : client.Inbox;
+            await ordner.OpenAsync(istGesendet ? FolderAccess.ReadOnly : FolderAccess.ReadWrite);
+            var uid = new UniqueId(nachrichtenId);
+            var nachricht = await ordner.GetMessageAsync(uid);
+            if (!istGesendet) await ordner.AddFlagsAsync(uid, MessageFlags.Seen, true);
+            var html = nachricht.HtmlBody;
+            var text = nachricht.TextBody ?? (html == null ? "" : HtmlAlsText(html));
+            return new EmailInhalt(
+                nachricht.From.ToString(),
+                string.Join(", ", nachricht.To.Concat(nachricht.Cc)),
+                nachricht.Subject ?? "",
+                Zeitpunkt(nachricht.Date),
+                html ?? text,
+                html != null,
+                text);
+        });
+
+    public Task NachrichtenAlsGelesenMarkierenAsync(EmailKonto konto, string passwort, IEnumerable<uint> ids)
+        => MitPostfachAsync(konto, passwort, async client =>
+        {
+            await client.Inbox.OpenAsync(FolderAccess.ReadWrite);
+            await client.Inbox.AddFlagsAsync(Uids(ids), MessageFlags.Seen, true);
+            return true;
+        });
+
+    public Task NachrichtLoeschenAsync(EmailKonto konto, string passwort, uint nachrichtenId)
+        => NachrichtenLoeschenAsync(konto, passwort, [nachrichtenId]);
+
+    /// <summary>
+    /// Deletes for good: the messages get \Deleted and are expunged. With UIDPLUS only these
+    /// messages are expunged, otherwise everything in the inbox that carries \Deleted.
+    /// </summary>
+    public Task NachrichtenLoeschenAsync(EmailKonto konto, string passwort, IEnumerable<uint> ids)
+        => MitPostfachAsync(konto, passwort, async client =>
+        {
+            var uids = Uids(ids);
+            await client.Inbox.OpenAsync(FolderAccess.ReadWrite);
+            await client.Inbox.AddFlagsAsync(uids, MessageFlags.Deleted, true);
+            if (client.Capabilities.HasFlag(ImapCapabilities.UidPlus)) await client.Inbox.ExpungeAsync(uids);
+            else await client.Inbox.ExpungeAsync();
+            return true;
+        });
+
+    /// <summary>
+    /// Sends over SMTP, then stores a read copy in the sent folder. Returns false when there is no
+    /// sent folder or storing the copy failed; the mail itself has been sent then. MailKit leaves the
+    /// Bcc header out of what it transmits, so only the copy in the sender's own folder keeps it.
+    /// </summary>
+    public async Task<bool> SendenAsync(EmailKonto konto, string passwort, IEnumerable<string> empfaenger, IEnumerable<string> cc, IEnumerable<string> bcc,
+        string betreff, string text, string html, IEnumerable<string> anhaenge)
+    {
+        var nachricht = new MimeMessage { Subject = betreff };
+        nachricht.From.Add(new MailboxAddress(konto.Anzeigename, konto.EmailAdresse));
+        nachricht.To.AddRange(empfaenger.Select(MailboxAddress.Parse));
+        nachricht.Cc.AddRange(cc.Select(MailboxAddress.Parse));
+        nachricht.Bcc.AddRange(bcc.Select(MailboxAddress.Parse));
+        var inhalt = new BodyBuilder { TextBody = text, HtmlBody = html };
+        foreach (var anhang in anhaenge) await inhalt.Attachments.AddAsync(anhang);
+        nachricht.Body = inhalt.ToMessageBody();
+
+        using (var smtp = new SmtpClient())
+        {
+            await smtp.ConnectAsync(konto.SmtpServer, konto.SmtpPort, Sicherheit(konto.SmtpSsl));
+            await smtp.AuthenticateAsync(konto.Benutzername, passwort);
+            await smtp.SendAsync(nachricht);
+            await smtp.DisconnectAsync(true);
+        }
+
+        try
+        {
+            return await MitPostfachAsync(konto, passwort, async client =>
+            {
+                await GesendetOrdner(client).AppendAsync(nachricht, MessageFlags.Seen);
+                return true;
+            });
+        }
+        catch { return false; }
+    }
+
+    private static SecureSocketOptions Sicherheit(bool ssl)
+        => ssl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls;
+
+    private static async Task<T> MitPostfachAsync<T>(EmailKonto konto, string passwort, Func<ImapClient, Task<T>> aktion)
+    {
+        using var client = new ImapClient();
+        await client.ConnectAsync(konto.ImapServer, konto.ImapPort, Sicherheit(konto.ImapSsl));
+        await client.AuthenticateAsync(konto.Benutzername, passwort);
+        var ergebnis = await aktion(client);
+        await client.DisconnectAsync(true);
+        return ergebnis;
+    }
+
+    /// <summary>
+    /// Finds the folder that the server marks as \Sent; a server that marks no folder gives an
+    /// error that the caller shows.
+    /// </summary>
+    private static IMailFolder GesendetOrdner(ImapClient client)
+    {
+        var ordner = client.Capabilities.HasFlag(ImapCapabilities.SpecialUse) || client.Capabilities.HasFlag(ImapCapabilities.XList)
+            ? client.GetFolder(SpecialFolder.Sent) : null;
+        return ordner ?? throw new InvalidOperationException("Der Anbieter nennt keinen Ordner ‚Gesendet‘.");
+    }
+
+    /// <summary>
+    /// Previews of the whole folder, newest first, read-only so that no flag changes.
+    /// </summary>
+    private static async Task<List<EmailVorschau>> VorschauLadenAsync(IMailFolder ordner, bool istGesendet)
+    {
+        await ordner.OpenAsync(FolderAccess.ReadOnly);
+        var nachrichten = await ordner.FetchAsync(0, -1, MessageSummaryItems.UniqueId | MessageSummaryItems.Envelope | MessageSummaryItems.Flags);
+        return nachrichten.OrderByDescending(x => x.Date)
+            .Select(x => new EmailVorschau(
+                x.UniqueId.Id,
+                x.Envelope!.From.ToString(),
+                x.Envelope.Subject ?? "",
+                Zeitpunkt(x.Date),
+                !x.Flags.GetValueOrDefault().HasFlag(MessageFlags.Seen)) { IstGesendet = istGesendet })
+            .ToList();
+    }
+
+    /// <summary>
+    /// The readable text of an HTML-only mail: the text between the tags, with a line break for
+    /// each line or block tag, leaving out scripts, styles and the title.
+    /// </summary>
+    private static string HtmlAlsText(string html)
+    {
+        var text = new StringBuilder();
+        var tokenizer = new HtmlTokenizer(new StringReader(html));
+        var ausgeblendet = false;
+        while (tokenizer.ReadNextToken(out var token))
+        {
+            if (token is HtmlTagToken tag)
+            {
+                if (tag.Id is HtmlTagId.Script or HtmlTagId.Style or HtmlTagId.Title) ausgeblendet = !tag.IsEndTag;
+                else if (tag.Id is HtmlTagId.Br or HtmlTagId.P or HtmlTagId.Div or HtmlTagId.LI or HtmlTagId.TR) text.AppendLine();
+            }
+            else if (token is HtmlDataToken daten && !ausgeblendet) text.Append(daten.Data);
+        }
+        return text.ToString().Trim();
+    }
+
+    private static List<UniqueId> Uids(IEnumerable<uint> ids) => ids.Select(x => new UniqueId(x)).ToList();
+
+    private static string Zeitpunkt(DateTimeOffset datum) => datum.LocalDateTime.ToString("dd.MM.yyyy HH:mm");
+}
