@@ -94,6 +94,11 @@ public sealed record EmailVorschau(
     public bool Ausgewaehlt { get; set; }
 
     public bool IstGesendet { get; init; }
+
+    /// <summary>
+    /// Row background: unread messages in the light blue of the active navigation, others white.
+    /// </summary>
+    public string Farbe => Ungelesen ? "#E2EEF9" : "#FFFFFF";
 }
 
 public sealed record EmailInhalt(

@@ -22,4 +22,9 @@ public sealed class PapierkorbEintrag
 
     public string GeloeschtAmAnzeige
         => GeloeschtAm.ToString("dd.MM.yyyy HH:mm");
+
+    /// <summary>
+    /// Row background: light blue when the message was unread, as in the inbox, otherwise white.
+    /// </summary>
+    public string Farbe => WarUngelesen ? "#E2EEF9" : "#FFFFFF";
 }
