@@ -97,7 +97,7 @@ public sealed class EmailDienstTests
             Assert.Empty(roh.Bcc);
             var datei = Assert.IsAssignableFrom<MimePart>(Assert.Single(roh.Attachments));
             Assert.Equal(Path.GetFileName(anhang), datei.FileName);
-            using var inhalt = new StreamReader(datei.Content.Open());
+            using var inhalt = new StreamReader(datei.Content!.Open());
             Assert.Equal("Inhalt des Anhangs", await inhalt.ReadToEndAsync());
             if (name != "dave") Assert.DoesNotContain("dave@localhost", roh.Headers.ToString());
         }
