@@ -1170,15 +1170,15 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Leaves HTML mode. Only when the HTML was edited is the rich text replaced, by plain text
-    /// from HtmlAlsText in a single paragraph, which drops all formatting. Unedited HTML leaves the
-    /// original formatted document untouched.
+    /// from EmailDienst.HtmlAlsText in a single paragraph, which drops all formatting. Unedited
+    /// HTML leaves the original formatted document untouched.
     /// </summary>
     private void DesignModus_Click(object sender, RoutedEventArgs e)
     {
         if (!htmlModus) return;
         if (htmlBearbeitet)
         {
-            var text = HtmlAlsText(HtmlNachrichtText.Text);
+            var text = EmailDienst.HtmlAlsText(HtmlNachrichtText.Text);
             NachrichtText.Document = new FlowDocument(new Paragraph(new Run(text)));
         }
         ZeigeDesignModus();
@@ -1985,7 +1985,7 @@ public partial class MainWindow : Window
     /// </summary>
     private string NachrichtAlsText()
     {
-        if (htmlModus) return HtmlAlsText(HtmlNachrichtText.Text);
+        if (htmlModus) return EmailDienst.HtmlAlsText(HtmlNachrichtText.Text);
         return new TextRange(NachrichtText.Document.ContentStart, NachrichtText.Document.ContentEnd).Text.TrimEnd();
     }
 
@@ -2058,19 +2058,6 @@ public partial class MainWindow : Window
         // Any text decoration, including strikethrough, is written as underline.
         if (run.TextDecorations?.Count > 0) stil += "text-decoration:underline;";
         html.Append($"<span style=\"{stil}\">").Append(text).Append("</span>");
-    }
-
-    /// <summary>
-    /// Turns HTML into plain text. br and the closing tags of p, div, li and h1 to h6 become line
-    /// breaks, all other tags become spaces, and entities are decoded with non-breaking spaces
-    /// turned into normal ones. For example, "&lt;p&gt;A&amp;amp;B&lt;/p&gt;&lt;p&gt;C&lt;/p&gt;"
-    /// gives "A&amp;B\n C".
-    /// </summary>
-    private static string HtmlAlsText(string html)
-    {
-        var ohneBlockUmbrueche = Regex.Replace(html, @"<(br\s*/?|/p|/div|/li|/h[1-6])[^>]*>", "\n", RegexOptions.IgnoreCase);
-        var ohneTags = Regex.Replace(ohneBlockUmbrueche, @"<[^>]+>", " ");
-        return WebUtility.HtmlDecode(ohneTags).Replace("\u00A0", " ").Trim();
     }
 
     private static string[] Adressen(string text) => text.Split([',', ';', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);

@@ -11,9 +11,8 @@ using MailKit.Net.Imap;
 using MailKit.Net.Smtp;
 using MailKit.Security;
 using MimeKit;
-using MimeKit.Text;
-using System.IO;
-using System.Text;
+using System.Net;
+using System.Text.RegularExpressions;
 
 namespace DalmeMex.Services;
 
@@ -160,27 +159,23 @@ public sealed class EmailDienst
     }
 
     /// <summary>
-    /// The readable text of an HTML-only mail: the text between the tags, with a line break for
-    /// each line or block tag, leaving out scripts, styles and the title.
+    /// Turns HTML into plain text. br and the closing tags of p, div, li and h1 to h6 become line
+    /// breaks, all other tags become spaces, and entities are decoded with non-breaking spaces
+    /// turned into normal ones. For example, "&lt;p&gt;A&amp;amp;B&lt;/p&gt;&lt;p&gt;C&lt;/p&gt;"
+    /// gives "A&amp;B\n C".
     /// </summary>
-    private static string HtmlAlsText(string html)
+    public static string HtmlAlsText(string html)
     {
-        var text = new StringBuilder();
-        var tokenizer = new HtmlTokenizer(new StringReader(html));
-        var ausgeblendet = false;
-        while (tokenizer.ReadNextToken(out var token))
-        {
-            if (token is HtmlTagToken tag)
-            {
-                if (tag.Id is HtmlTagId.Script or HtmlTagId.Style or HtmlTagId.Title) ausgeblendet = !tag.IsEndTag;
-                else if (tag.Id is HtmlTagId.Br or HtmlTagId.P or HtmlTagId.Div or HtmlTagId.LI or HtmlTagId.TR) text.AppendLine();
-            }
-            else if (token is HtmlDataToken daten && !ausgeblendet) text.Append(daten.Data);
-        }
-        return text.ToString().Trim();
+        var ohneBlockUmbrueche = Regex.Replace(html, @"<(br\s*/?|/p|/div|/li|/h[1-6])[^>]*>", "\n", RegexOptions.IgnoreCase);
+        var ohneTags = Regex.Replace(ohneBlockUmbrueche, @"<[^>]+>", " ");
+        return WebUtility.HtmlDecode(ohneTags).Replace("\u00A0", " ").Trim();
     }
 
     private static List<UniqueId> Uids(IEnumerable<uint> ids) => ids.Select(x => new UniqueId(x)).ToList();
 
-    private static string Zeitpunkt(DateTimeOffset datum) => datum.LocalDateTime.ToString("dd.MM.yyyy HH:mm");
+    /// <summary>
+    /// Local time as year-month-day and 24-hour time, so that sorting the texts, as the main window
+    /// does after a restore from the trash, sorts by time.
+    /// </summary>
+    private static string Zeitpunkt(DateTimeOffset datum) => datum.LocalDateTime.ToString("yyyy-MM-dd HH:mm");
 }

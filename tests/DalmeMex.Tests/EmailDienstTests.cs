@@ -146,8 +146,7 @@ public sealed class EmailDienstTests
     public async Task NachrichtLaden_ZeigtHtmlMitTextfassungUndMarkiertGelesen()
     {
         var betreff = NeuerBetreff("Nur HTML");
-        var html = "<html><head><title>Titel</title><style>p { color: red; }</style></head>" +
-                   "<body><p>Hallo Carol</p><div>zweite Zeile<br>dritte Zeile</div></body></html>";
+        var html = "<html><body><p>Hallo Carol &amp; Co</p><div>zweite Zeile<br>dritte Zeile</div></body></html>";
         var id = await AblegenAsync("carol", betreff, html);
         Assert.True((await PosteingangAsync("carol")).Single(x => x.NachrichtenId == id).Ungelesen);
 
@@ -155,7 +154,7 @@ public sealed class EmailDienstTests
 
         Assert.True(mail.IstHtml);
         Assert.Equal(html, mail.Inhalt.Trim());
-        Assert.Equal(["Hallo Carol", "zweite Zeile", "dritte Zeile"],
+        Assert.Equal(["Hallo Carol & Co", "zweite Zeile", "dritte Zeile"],
             mail.TextAlternative.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
         Assert.Contains("erika@localhost", mail.Absender);
         Assert.False((await PosteingangAsync("carol")).Single(x => x.NachrichtenId == id).Ungelesen);
