@@ -67,8 +67,8 @@ public sealed class EmailDienst
         => NachrichtenLoeschenAsync(konto, passwort, [nachrichtenId]);
 
     /// <summary>
-    /// Deletes for good: the messages get \Deleted and are expunged. With UIDPLUS only these
-    /// messages are expunged, otherwise everything in the inbox that carries \Deleted.
+    /// Deletes for good: the messages get \Deleted and only these are expunged (MailKit keeps other
+    /// messages marked \Deleted where the server lacks UIDPLUS).
     /// </summary>
     public Task NachrichtenLoeschenAsync(EmailKonto konto, string passwort, IEnumerable<uint> ids)
         => MitPostfachAsync(konto, passwort, async client =>
@@ -76,8 +76,7 @@ public sealed class EmailDienst
             var uids = Uids(ids);
             await client.Inbox.OpenAsync(FolderAccess.ReadWrite);
             await client.Inbox.AddFlagsAsync(uids, MessageFlags.Deleted, true);
-            if (client.Capabilities.HasFlag(ImapCapabilities.UidPlus)) await client.Inbox.ExpungeAsync(uids);
-            else await client.Inbox.ExpungeAsync();
+            await client.Inbox.ExpungeAsync(uids);
             return true;
         });
 
@@ -131,15 +130,11 @@ public sealed class EmailDienst
     }
 
     /// <summary>
-    /// Finds the folder that the server marks as \Sent; a server that marks no folder gives an
-    /// error that the caller shows.
+    /// Finds the folder that the server marks as \Sent; a server that marks no folder, or cannot
+    /// mark folders at all, gives an error that the caller shows.
     /// </summary>
     private static IMailFolder GesendetOrdner(ImapClient client)
-    {
-        var ordner = client.Capabilities.HasFlag(ImapCapabilities.SpecialUse) || client.Capabilities.HasFlag(ImapCapabilities.XList)
-            ? client.GetFolder(SpecialFolder.Sent) : null;
-        return ordner ?? throw new InvalidOperationException("Der Anbieter nennt keinen Ordner ‚Gesendet‘.");
-    }
+        => client.GetFolder(SpecialFolder.Sent) ?? throw new InvalidOperationException("Der Anbieter nennt keinen Ordner ‚Gesendet‘.");
 
     /// <summary>
     /// Previews of the whole folder, newest first, read-only so that no flag changes.
