@@ -60,12 +60,13 @@ public partial class AdressbuchFenster : Window
     {
         var suche = SucheText.Text.Trim();
         // Case-insensitive substring match on name, address or group, e.g. "mül" finds "Müller".
-        // The filtered result is a fixed list, and blank input restores the full collection.
-        KontaktListe.ItemsSource = string.IsNullOrWhiteSpace(suche)
-            ? alleKontakte
-            : alleKontakte.Where(x => x.Name.Contains(suche, StringComparison.OrdinalIgnoreCase) ||
+        // The filter is a view over the full collection, so added and removed contacts show at
+        // once, and blank input removes it.
+        KontaktListe.Items.Filter = string.IsNullOrWhiteSpace(suche)
+            ? null
+            : o => o is Kontakt x && (x.Name.Contains(suche, StringComparison.OrdinalIgnoreCase) ||
                                       x.EmailAdresse.Contains(suche, StringComparison.OrdinalIgnoreCase) ||
-                                      x.Gruppe.Contains(suche, StringComparison.OrdinalIgnoreCase)).ToList();
+                                      x.Gruppe.Contains(suche, StringComparison.OrdinalIgnoreCase));
         AktualisiereAnzahl();
     }
 
