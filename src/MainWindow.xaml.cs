@@ -410,6 +410,9 @@ public partial class MainWindow : Window
       return;
     }
     var konto = ausgewaehltesKonto;
+    // While another operation runs, a cached list is still shown but nothing is loaded, and the
+    // busy state is left to that operation.
+    var warBeschaeftigt = beschaeftigt;
     // The password comes from the Windows credential store by account id. Without one, nothing is
     // fetched and a hint is shown.
     var passwort = WindowsAnmeldedaten.Laden(konto.Id);
@@ -425,6 +428,7 @@ public partial class MainWindow : Window
       // cache, or the loaded list was just stored under the account id.
       if (neuLaden || !gesendeteNachrichtenProKonto.TryGetValue(konto.Id, out var gesendeteNachrichten))
       {
+        if (warBeschaeftigt) return;
         SetzeBeschaeftigt(true, "Gesendete Nachrichten werden geladen …");
         gesendeteNachrichtenProKonto[konto.Id] = gesendeteNachrichten = await emailDienst.GesendeteNachrichtenPruefenAsync(konto, passwort);
       }
@@ -450,7 +454,7 @@ public partial class MainWindow : Window
       MenueHinweis.Visibility = Visibility.Visible;
       Protokoll("Gesendete Nachrichten konnten nicht geladen werden: " + KurzeMeldung(ex.Message));
     }
-    finally { SetzeBeschaeftigt(false, "Bereit"); }
+    finally { if (!warBeschaeftigt) SetzeBeschaeftigt(false, "Bereit"); }
   }
 
   /// <summary>
