@@ -1695,7 +1695,8 @@ public partial class MainWindow : Window
         var neueNachrichtErkannt = false;
         try
         {
-            foreach (var konto in konten)
+            // A snapshot, since accounts may be added or removed while a fetch awaits the server.
+            foreach (var konto in konten.ToList())
             {
                 try
                 {
