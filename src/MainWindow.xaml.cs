@@ -1942,6 +1942,7 @@ public partial class MainWindow : Window
         else
         {
             NachrichtenListe.ItemsSource = null;
+            if (aktiveSeite == "Posteingang") MenueNachrichtenListe.ItemsSource = null;
             NachrichtenAnzahlText.Text = "0 Nachrichten im ausgewählten Konto";
             KeineNachrichtenText.Visibility = Visibility.Visible;
         }
