@@ -118,7 +118,8 @@ public partial class MainWindow : Window
   private int verbundeneKonten;
   /// <summary>
   /// The fully loaded message shown in the reading view. Reply uses it, and it is shown again when
-  /// the external-image setting changes. It is cleared when that message is deleted.
+  /// the external-image setting changes. It is cleared when another message starts loading and when
+  /// that message is deleted.
   /// </summary>
   private EmailInhalt? geoeffneteNachricht;
   /// <summary>
@@ -1241,6 +1242,10 @@ public partial class MainWindow : Window
         LeseInhaltText.Text = "Nachricht wird sicher geladen …";
         LeseInhaltText.Visibility = Visibility.Visible;
         HtmlAnsicht.Visibility = Visibility.Collapsed;
+        // Cleared first, so reply, mark-read and delete never act on the previous message while
+        // this one loads or after its load fails.
+        geoeffneteNachricht = null;
+        geoeffneteVorschau = null;
         SetzeBeschaeftigt(true, "Nachricht wird geladen …");
         try
         {
