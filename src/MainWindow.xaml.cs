@@ -512,19 +512,16 @@ public partial class MainWindow : Window
   }
 
   /// <summary>
-  /// Moves entries back into the selected account's inbox cache. It creates an empty list if the
-  /// account was never fetched. Nothing is sent to the server, since the original never left it,
-  /// and the next fetch keeps the message because it is no longer filtered by the trash.
+  /// Moves entries back into the selected account's inbox cache. An account that was never fetched
+  /// gets no cache entry, so the inbox still fetches it. Nothing is sent to the server, since the
+  /// original never left it, and the next fetch keeps the message because it is no longer filtered
+  /// by the trash.
   /// </summary>
   private void StellePapierkorbEintraegeWiederHer(List<PapierkorbEintrag> eintraege)
   {
       if (ausgewaehltesKonto == null || eintraege.Count == 0) return;
       var konto = ausgewaehltesKonto;
-      if (!nachrichtenProKonto.TryGetValue(konto.Id, out var nachrichten))
-      {
-          nachrichten = [];
-          nachrichtenProKonto[konto.Id] = nachrichten;
-      }
+      if (!nachrichtenProKonto.TryGetValue(konto.Id, out var nachrichten)) nachrichten = [];
 
       foreach (var eintrag in eintraege)
       {
