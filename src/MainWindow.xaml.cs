@@ -124,7 +124,8 @@ public partial class MainWindow : Window
   private EmailInhalt? geoeffneteNachricht;
   /// <summary>
   /// The list entry behind the open message, used by the reading view's mark-read and delete
-  /// buttons and compared by NachrichtenId when messages are deleted from the lists.
+  /// buttons and compared by NachrichtenId when messages are deleted from the lists. It is cleared
+  /// with geoeffneteNachricht, and also when another account is selected.
   /// </summary>
   private EmailVorschau? geoeffneteVorschau;
   /// <summary>
@@ -919,6 +920,9 @@ public partial class MainWindow : Window
         if (VonCombo.SelectedItem is EmailKonto konto)
         {
             ausgewaehltesKonto = konto;
+            // The open message belongs to the previous account, so delete and mark-read, which act
+            // on the selected account, must no longer take its id.
+            geoeffneteVorschau = null;
             ZeigeNachrichten(konto);
         }
     }
