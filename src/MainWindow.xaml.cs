@@ -1711,9 +1711,9 @@ public partial class MainWindow : Window
                 if (string.IsNullOrEmpty(passwort))
                     throw new InvalidOperationException("Kein Kennwort im Windows-Anmeldedatenspeicher.");
                 var pruefung = await emailDienst.PosteingangPruefenAsync(konto, passwort);
-                    // Item2 of the result holds the previews. The ids are taken before the trash
-                    // filter, so a trashed message does not count as new at the next fetch.
-                    var aktuelleIds = pruefung.Item2.Select(x => x.NachrichtenId).ToHashSet();
+                    // The ids are taken before the trash filter, so a trashed message does not
+                    // count as new at the next fetch.
+                    var aktuelleIds = pruefung.Vorschau.Select(x => x.NachrichtenId).ToHashSet();
                     if (bekannteNachrichten.TryGetValue(konto.Id, out var vorhandeneIds) &&
                         aktuelleIds.Except(vorhandeneIds).Any())
                         neueNachrichtErkannt = true;
@@ -1721,7 +1721,7 @@ public partial class MainWindow : Window
                     bekannteNachrichten[konto.Id] = aktuelleIds;
                     var lokalImPapierkorb = papierkorb.Where(x => x.KontoId == konto.Id)
                         .Select(x => x.NachrichtenId).ToHashSet();
-                    var anzuzeigen = pruefung.Item2.Where(x => !lokalImPapierkorb.Contains(x.NachrichtenId)).ToList();
+                    var anzuzeigen = pruefung.Vorschau.Where(x => !lokalImPapierkorb.Contains(x.NachrichtenId)).ToList();
                     konto.Ungelesen = anzuzeigen.Count(x => x.Ungelesen);
                     // The status is written in German here; AktualisiereSprache below converts it
                     // when English is active.

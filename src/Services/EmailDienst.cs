@@ -19,9 +19,9 @@ namespace DalmeMex.Services;
 public sealed class EmailDienst
 {
     /// <summary>
-    /// Item1 is the number of unread inbox messages, Item2 the previews of the whole inbox.
+    /// The number of unread inbox messages and the previews of the whole inbox.
     /// </summary>
-    public Task<(int, List<EmailVorschau>)> PosteingangPruefenAsync(EmailKonto konto, string passwort)
+    public Task<(int Ungelesen, List<EmailVorschau> Vorschau)> PosteingangPruefenAsync(EmailKonto konto, string passwort)
         => MitPostfachAsync(konto, passwort, async client =>
         {
             var vorschau = await VorschauLadenAsync(client.Inbox, false);

@@ -61,7 +61,7 @@ public sealed class EmailDienstTests
     });
 
     private async Task<List<EmailVorschau>> PosteingangAsync(string name, bool ssl = true)
-        => (await dienst.PosteingangPruefenAsync(Konto(name, ssl), Kennwort(name))).Item2;
+        => (await dienst.PosteingangPruefenAsync(Konto(name, ssl), Kennwort(name))).Vorschau;
 
     /// <summary>
     /// Postfix delivers in the background, so this asks the inbox again until the subject shows.
