@@ -54,8 +54,8 @@ public partial class KontoFenster
             // it even after a validation error.
             StatusText.Text = "Sichere IMAP-Verbindung wird geprüft …"; IsEnabled = false;
             var konto = EingabenLesen();
-            var (gesamt, _) = await emailDienst.PosteingangPruefenAsync(konto, KennwortText.Password);
-            StatusText.Text = $"✓ Verbindung sicher hergestellt · {gesamt} ungelesen";
+            var (ungelesen, _) = await emailDienst.PosteingangPruefenAsync(konto, KennwortText.Password);
+            StatusText.Text = $"✓ Verbindung sicher hergestellt · {ungelesen} ungelesen";
         }
         catch (Exception ex) { StatusText.Text = "Verbindung fehlgeschlagen: " + ex.Message; }
         finally { IsEnabled = true; }
