@@ -47,10 +47,10 @@ public partial class AdressbuchFenster : Window
         // "Privat"].
         foreach (var gruppe in gruppenSpeicher.Laden().Concat(alleKontakte.Select(x => x.Gruppe)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x.Equals("Keine Gruppe", StringComparison.OrdinalIgnoreCase) ? 0 : 1).ThenBy(x => x)) gruppen.Add(gruppe);
         KontaktListe.ItemsSource = alleKontakte;
-        GruppeText.ItemsSource = gruppen;
+        GruppeCombo.ItemsSource = gruppen;
         // If no "Keine Gruppe" entry exists, nothing is selected, and a save then falls back to
         // that name anyway.
-        GruppeText.SelectedItem = gruppen.FirstOrDefault(x => x.Equals("Keine Gruppe", StringComparison.OrdinalIgnoreCase));
+        GruppeCombo.SelectedItem = gruppen.FirstOrDefault(x => x.Equals("Keine Gruppe", StringComparison.OrdinalIgnoreCase));
         UebernehmenKnopf.Visibility = auswahlModus ? Visibility.Visible : Visibility.Collapsed;
         UntertitelText.Text = auswahlModus ? "Kontakte auswählen und direkt als Empfänger übernehmen." : "Kontakte sicher hinzufügen, bearbeiten und entfernen.";
         AktualisiereAnzahl();
@@ -78,7 +78,7 @@ public partial class AdressbuchFenster : Window
         bearbeiteterKontakt = kontakt;
         NameText.Text = kontakt.Name;
         EmailText.Text = kontakt.EmailAdresse;
-        GruppeText.SelectedItem = gruppen.FirstOrDefault(x => x.Equals(kontakt.Gruppe, StringComparison.OrdinalIgnoreCase));
+        GruppeCombo.SelectedItem = gruppen.FirstOrDefault(x => x.Equals(kontakt.Gruppe, StringComparison.OrdinalIgnoreCase));
         NotizText.Text = kontakt.Notiz;
     }
 
@@ -88,7 +88,7 @@ public partial class AdressbuchFenster : Window
         // The SelectionChanged this raises returns early because nothing is selected, so it cannot
         // refill the fields about to be cleared.
         KontaktListe.UnselectAll();
-        NameText.Clear(); EmailText.Clear(); GruppeText.SelectedItem = gruppen.FirstOrDefault(x => x.Equals("Keine Gruppe", StringComparison.OrdinalIgnoreCase)); NotizText.Clear(); NameText.Focus();
+        NameText.Clear(); EmailText.Clear(); GruppeCombo.SelectedItem = gruppen.FirstOrDefault(x => x.Equals("Keine Gruppe", StringComparison.OrdinalIgnoreCase)); NotizText.Clear(); NameText.Focus();
     }
 
     private void KontaktSpeichern_Click(object sender, RoutedEventArgs e)
@@ -109,7 +109,7 @@ public partial class AdressbuchFenster : Window
             }
             bearbeiteterKontakt.Name = NameText.Text.Trim();
             bearbeiteterKontakt.EmailAdresse = email;
-            bearbeiteterKontakt.Gruppe = GruppeText.SelectedItem as string ?? "Keine Gruppe";
+            bearbeiteterKontakt.Gruppe = GruppeCombo.SelectedItem as string ?? "Keine Gruppe";
             bearbeiteterKontakt.Notiz = NotizText.Text.Trim();
             speicher.Speichern(alleKontakte);
             // Re-reads the shown entries so the edited values appear in the list.
