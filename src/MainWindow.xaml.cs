@@ -759,7 +759,7 @@ public partial class MainWindow : Window
   /// Creates a new array on every access and is used only to reset all sidebar buttons to the
   /// normal style.
   /// </summary>
-  private Button[] Navigationsknopfe => [DashboardNav, NeueMailNav, PosteingangNav, GesendetNav, PapierkorbNav, EmpfaengerNav, GruppenNav, NewsletterNav, VorlagenNav, VerlaufNav];
+  private Button[] Navigationsknoepfe => [DashboardNav, NeueMailNav, PosteingangNav, GesendetNav, PapierkorbNav, EmpfaengerNav, GruppenNav, NewsletterNav, VorlagenNav, VerlaufNav];
 
   /// <summary>
   /// Hides the editor, the reading view and every menu panel, then sets the title texts. Each page
@@ -788,7 +788,7 @@ public partial class MainWindow : Window
   /// </summary>
   private void SetzeAktiveNavigation(Button aktiv)
   {
-    foreach (var knopf in Navigationsknopfe) knopf.Style = (Style)FindResource("NavigationKnopf");
+    foreach (var knopf in Navigationsknoepfe) knopf.Style = (Style)FindResource("NavigationKnopf");
     aktiv.Style = (Style)FindResource("NavigationAktiv");
         Dispatcher.BeginInvoke(new Action(AktualisiereSprache), System.Windows.Threading.DispatcherPriority.Background);
   }
